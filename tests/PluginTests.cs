@@ -22,7 +22,7 @@ namespace Tests
             Assert.Contains("spice#(2) - (netlist, f(x)) returns results of simulation", Host.Log);
             Assert.Contains("Successfully. 2 function(s) loaded.", Host.Log);
             // The build time is read back from the wildcard version, so it is not in 2000.
-            Assert.Matches(@"SpiceSharp\.SMath, version 1\.0\.\d+\.\d+, \d\d-\w+-20[1-9]\d ", Host.Log);
+            Assert.Matches(@"SpiceSharp\.SMath, version 1\.0\.\d+\.\d+, \d\d-\S+-20[1-9]\d ", Host.Log);
         }
 
         [Fact]
