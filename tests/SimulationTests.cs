@@ -35,7 +35,7 @@ namespace Tests
         [Fact]
         public void AC_LowPass_IsOneOverRootTwoAtTheCorner()
         {
-            var rows = Simulate(LowPass + "V1 in 0 AC 1\n.ac dec 10 15.9154943 1591.54943", "v(out)");
+            var rows = Simulate(LowPass + "V1 in 0 AC 1\n.ac dec 10 15.9154943 1591.54943", "V(OUT)");
 
             Assert.Equal(21, rows.Count);
             Assert.Equal(1 / (2 * Math.PI * 1e-3), rows[10][0], 1e-5);
@@ -83,6 +83,7 @@ namespace Tests
             var rows = Simulate(Divider + ".DC V1 0 10 2", "I(V1)");
 
             Assert.All(rows, r => Assert.Equal(-r[0] / 4e3, r[1], 1e-12));
+            Assert.Throws<InvalidOperationException>(() => Simulate(Divider + ".DC V1 0 10 2", "I(V2)"));
         }
 
         [Theory]

@@ -37,8 +37,8 @@ namespace SpiceSharp.SMath.Functions
             var simulation = model.Simulations.Single();
             var exports = model.Exports;
 
-            // The name must equal the export name exactly, case included.
-            var export = exports.Find(e => e.Name == fname);
+            // Case is ignored, as in SPICE; First throws when no export has the name.
+            var export = exports.First(e => string.Equals(e.Name, fname, StringComparison.OrdinalIgnoreCase));
 
             List<(double x, double f)> data = new List<(double x, double f)>();
 
