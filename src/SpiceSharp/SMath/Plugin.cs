@@ -41,17 +41,17 @@ namespace SpiceSharp.SMath
             var list = _functions.Where(f => f.Key.Text.Equals(term.Text) && f.Key.Type == term.Type).ToList();
             // An exact key match wins first. KeyValuePair is a struct, so a miss comes back as the
             // default pair and is detected by comparing against it.
-            var last = list.Find(p => p.Key.Equals(term));
-            if (!last.Equals(default(KeyValuePair<Term, Computables.IComputable>)))
+            var pair = list.Find(p => p.Key.Equals(term));
+            if (!pair.Equals(default(KeyValuePair<Term, Computables.IComputable>)))
             {
-                return last.Value;
+                return pair.Value;
             }
             // Fallback: the first registered entry with the same name and type. A call with an
             // unregistered argument count still reaches the computable.
-            last = list.Find(p => p.Key.Text.Equals(term.Text));
-            if (!last.Equals(default(KeyValuePair<Term, Computables.IComputable>)))
+            pair = list.Find(p => p.Key.Text.Equals(term.Text));
+            if (!pair.Equals(default(KeyValuePair<Term, Computables.IComputable>)))
             {
-                return last.Value;
+                return pair.Value;
             }
             return null;
         }
