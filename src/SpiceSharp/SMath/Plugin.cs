@@ -139,11 +139,11 @@ namespace SpiceSharp.SMath
                         // session language.
                         foreach (var termInfo in list.Select(f => f.Value.GetTermInfo(f.Key, "ENG")))
                         {
-                            var rps = termInfo.Type == TermType.CONSTANT
+                            var suffix = termInfo.Type == TermType.CONSTANT
                                 ? ""
                                 : string.Format("({0})", termInfo.ArgsCount);
 
-                            LogInfo(prefix + " " + termInfo.Text + rps + " - " + termInfo.Description);
+                            LogInfo(prefix + " " + termInfo.Text + suffix + " - " + termInfo.Description);
                         }
                     }
                     catch (Exception err)
