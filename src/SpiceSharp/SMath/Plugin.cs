@@ -128,7 +128,7 @@ namespace SpiceSharp.SMath
                         foreach (int argsCount in attribute.Arguments)
                         {
                             var term = new Term(attribute.Text, argsCount == 0 ? TermType.CONSTANT : TermType.FUNCTION, argsCount);
-                            var computable = ((Computables.IComputable)Activator.CreateInstance(type));
+                            var computable = (Computables.IComputable)Activator.CreateInstance(type);
                             list.Add(new KeyValuePair<Term, Computables.IComputable>(term, computable));
                         }
                         // Registered only after all of the type's instances were created, so a
